@@ -20,6 +20,7 @@ namespace Graph_InstallTeamsApp
         private static string domain;
         private static int batchSizeCSV = 15;
         private static string csvFilePath;
+        private static string message;
 
         private static Logger logger = new Logger();
 
@@ -187,6 +188,11 @@ namespace Graph_InstallTeamsApp
                 var members = await graphClient.Users[user.Id].Chats[chatid].Members
                     .Request()
                     .GetAsync();
+
+                logger.Log(string.Format("Sending message for user {0}: {1}", usersProcessed, user.Mail));
+                await graphClient.Users[user.Id].Chats[chatid].Messages
+                    .Request()
+                    .AddAsync(new ChatMessage { Body = new ItemBody { Content = message } });
             }
             else if (upgradeMode == UpgradeMode.Upgrade)
             {
@@ -220,6 +226,12 @@ namespace Graph_InstallTeamsApp
             var upgradeModeToken = System.Console.ReadLine().Trim();
             var upgradeMode = (UpgradeMode)Enum.ToObject(typeof(UpgradeMode), Int32.Parse(upgradeModeToken));
             logger.Log("Choosen Upgrade mode: " + upgradeMode.ToString());
+
+            if (upgradeMode == UpgradeMode.SentMessageOnBehalfOfUser)
+            {
+                logger.Log("Input message: ");
+                message = System.Console.ReadLine();
+            }
 
             return upgradeMode;
         }
