@@ -32,7 +32,8 @@ namespace Microsoft.Graph
                 {
                     throw new Exception("Code: BadRequest. Message: unsupported filter " + filter);
                 }
-                users = users.Where(u => u.Mail != null && terms.Any(x => u.Mail.StartsWith(x.Groups[1].Value.Replace("''", "'"), StringComparison.OrdinalIgnoreCase))).ToList();
+                var prefixes = terms.Select(x => x.Groups[1].Value.Replace("''", "'")).ToList();
+                users = users.Where(u => u.Mail != null && prefixes.Any(p => u.Mail.StartsWith(p, StringComparison.OrdinalIgnoreCase))).ToList();
             }
 
             var page = new GraphServiceUsersCollectionPage();
@@ -85,7 +86,7 @@ namespace Microsoft.Graph
         }
 
         // Installs the app that "teamsApp@odata.bind" names at the catalog's version, and opens the user's chat with it.
-        public async Task<UserScopeTeamsAppInstallation> AddAsync(UserScopeTeamsAppInstallation installation)
+        public async Task AddAsync(UserScopeTeamsAppInstallation installation)
         {
             var user = await client.SendAsync(HttpMethod.Post, userId, "teamwork/installedApps");
             var appId = ((string)installation.AdditionalData["teamsApp@odata.bind"]).Split('/').Last();
@@ -96,15 +97,13 @@ namespace Microsoft.Graph
                 throw new Exception("Code: Conflict. Message: Teams app " + appId + " is already installed for user " + userId);
             }
 
-            var id = Guid.NewGuid().ToString();
-            installedApps.Add(new JObject { ["id"] = id, ["teamsAppId"] = appId, ["version"] = version });
+            installedApps.Add(new JObject { ["id"] = Guid.NewGuid().ToString(), ["teamsAppId"] = appId, ["version"] = version });
             var chats = GraphServiceClient.List(user, "chats");
             if (!chats.Any(x => (string)x["teamsAppId"] == appId))
             {
                 chats.Add(new JObject { ["id"] = Guid.NewGuid().ToString(), ["teamsAppId"] = appId, ["messages"] = new JArray() });
             }
             client.Save();
-            return new UserScopeTeamsAppInstallation { Id = id };
         }
     }
 
@@ -193,12 +192,11 @@ namespace Microsoft.Graph
 
     public class MessagesRequest(GraphServiceClient client, string userId, string chatId)
     {
-        public async Task<ChatMessage> AddAsync(ChatMessage chatMessage)
+        public async Task AddAsync(ChatMessage chatMessage)
         {
             var user = await client.SendAsync(HttpMethod.Post, userId, "chats/" + chatId + "/messages");
             GraphServiceClient.List(GraphServiceClient.Find(user["chats"], chatId, "chat"), "messages").Add(chatMessage.Body.Content);
             client.Save();
-            return chatMessage;
         }
     }
 }
