@@ -7,7 +7,7 @@ using System.Globalization;
 
 namespace Graph_InstallTeamsApp
 {
-    public static class CsvPareser
+    public static class CsvParser
     {
         public static List<CsvUser> GetUsersFromCsv(string csvFilePath)
         {

@@ -61,7 +61,7 @@ namespace Graph_InstallTeamsApp
                     System.Console.WriteLine("Input the count of users that will be used for user batching (reccomended option is: 10): ");
                     batchSizeCSV = Int32.Parse(System.Console.ReadLine());
 
-                    var records = CsvPareser.GetUsersFromCsv(csvFilePath);
+                    var records = CsvParser.GetUsersFromCsv(csvFilePath);
 
                     foreach (var batch in records.Batch(batchSizeCSV))
                     {
