@@ -244,8 +244,8 @@ namespace Graph_InstallTeamsApp
             logger.Log("3. Install for users from CSV");
             logger.Log("Choose the option (1/2/3): ");
 
-            var menuInstallechoice = System.Console.ReadLine().Trim();
-            var installType = (MenuInstallType)Enum.ToObject(typeof(MenuInstallType), Int32.Parse(menuInstallechoice));
+            var menuInstallChoice = System.Console.ReadLine().Trim();
+            var installType = (MenuInstallType)Enum.ToObject(typeof(MenuInstallType), Int32.Parse(menuInstallChoice));
             logger.Log("Choosen Installation mode: " + installType.ToString());
 
             if (installType == MenuInstallType.AllUsersFromDomain)
